@@ -145,7 +145,7 @@ namespace PriraTor.Connectors.WorkSite.Client.Actions
                     case "document":
                         // Only one result is requested, because only the first match is used.
                         if (!work_site_client.SearchDocuments(database, profile_search_filters, root_folder,
-                            false, 1, out var documents, out error, root_folder))
+                            false, 1, out var documents, out error))
                         {
                             context.LogDebugMessage(LogLevel.Warning, "Search documents error - " + error);
                             context.LogUserErrorMessage("Search documents error - " + error);

@@ -550,9 +550,9 @@ namespace PriraTor.Connectors.WorkSite.Client.Actions
               {
                 // We have a custom field in the format 'CustomX', where X is the Custom Attribute number
                 var custom_attr = new CustomAttributeValue();
-                // The number comes from stripping the prefix, so "Custom7" becomes attribute 7.
-                // The regex has already guaranteed that only digits remain in the matched form.
-                custom_attr.Number = int.Parse(field.Name.Replace(CUSTOM_FIELD_PREFIX, ""));
+                // The number comes after the prefix's length, so "Custom7" and "custom7" both become
+                // attribute 7. The regex has already guaranteed that only digits follow the prefix.
+                custom_attr.Number = int.Parse(field.Name.Substring(CUSTOM_FIELD_PREFIX.Length));
 
                 // A folder-inherit marker skips type conversion entirely, so "INHERIT_FROM_FOLDER"
                 // is never fed to the date, number or currency parsers.
