@@ -13,6 +13,7 @@ namespace PriraTor.Connectors.WorkSite.Tests
     {
         private readonly Queue<KeyValuePair<string, Action<Form>>> _steps = new Queue<KeyValuePair<string, Action<Form>>>();
         private readonly HashSet<Form> _handled = new HashSet<Form>();
+        private readonly HashSet<Form> _seen_once = new HashSet<Form>();
         private readonly Timer _timer = new Timer { Interval = 50 };
 
         public DialogDriver()
@@ -40,7 +41,8 @@ namespace PriraTor.Connectors.WorkSite.Tests
 
             var form = Application.OpenForms.Cast<Form>().FirstOrDefault(open => open.Visible && !_handled.Contains(open)
                 && (open.Name == _steps.Peek().Key || open.Text == _steps.Peek().Key));
-            if (form == null)
+            // A form is acted on at the tick after it was first seen, once its Shown work is done.
+            if (form == null || !_seen_once.Remove(form) && _seen_once.Add(form))
             {
                 return;
             }
