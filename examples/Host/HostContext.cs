@@ -33,7 +33,8 @@ namespace PriraTor.Host
             {
                 if (_owner_window == null)
                 {
-                    _owner_window = new Form { Text = "PriraTor Host", ShowInTaskbar = false };
+                    // As large as the screen, so that dialogs centred on it are centred on the screen.
+                    _owner_window = new Form { Text = "PriraTor Host", ShowInTaskbar = false, StartPosition = FormStartPosition.Manual, Bounds = Screen.PrimaryScreen.WorkingArea };
                     _owner_window.CreateControl();
                     var handle = _owner_window.Handle;
                 }
