@@ -179,7 +179,7 @@ namespace PriraTor.Connectors.WorkSite.Tests
                 new DialogDriver().On("PriraTor - WorkSite Custom Attribute Lookup", form =>
                 {
                     Click(form, "searchButton");
-                    Assert.Equal(1, Find<ListView>(form, "results").Items.Count);
+                    Assert.Single(Find<ListView>(form, "results").Items);
                     Pick("1002-001")(form);
                 }),
                 null, "CustomAttributeNumber", "2", "ParentCustomAttributeName", "%Client%");
