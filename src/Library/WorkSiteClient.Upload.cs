@@ -339,13 +339,13 @@ namespace PriraTor.Connectors.WorkSite.Library
         /// default visibility and access lists of the settings; external users and groups are
         /// taken out when IncludeExternalMembers is false.
         /// </summary>
-        private static bool TryApplySecurity(IManDatabase database, IManDocument document, IManFolder folder, UploadDocumentSettings settings, out string message)
+        private bool TryApplySecurity(IManDatabase database, IManDocument document, IManFolder folder, UploadDocumentSettings settings, out string message)
         {
             message = null;
             var security = settings.SecuritySettings ?? new DocumentSecuritySettings();
             if (settings.CopySecurityFromDocument.HasValue)
             {
-                var source = database.GetDocument(settings.CopySecurityFromDocument.Value, 1)?.LatestVersion;
+                var source = GetDocumentByNumber(database, settings.CopySecurityFromDocument.Value);
                 if (source == null)
                 {
                     message = $"Document {settings.CopySecurityFromDocument} to copy the security from was not found";
