@@ -38,6 +38,7 @@ namespace IManage
     public class IManDocument
     {
         internal readonly DocRec Rec;
+        private string newVersionPath;
 
         internal IManDocument(IManDatabase database, DocRec rec)
         {
@@ -229,15 +230,19 @@ namespace IManage
             rec.Version = Database.LatestRec(Number).Version + 1;
             rec.Extension = Path.GetExtension(path).TrimStart('.');
             ClearCheckout(rec);
-            File.Copy(path, Database.Store.ContentPath(Number, rec.Version), true);
-            Database.Rec.Documents.Add(rec);
-            Database.Store.Save();
-            return new IManDocument(Database, rec);
+            return new IManDocument(Database, rec) { newVersionPath = path };
         }
 
+        // A new version, with its content, is stored on Update, so a failed profile leaves nothing behind.
         public void Update()
         {
             RequireSaved();
+            if (newVersionPath != null)
+            {
+                File.Copy(newVersionPath, Database.Store.ContentPath(Number, Version), true);
+                Database.Rec.Documents.Add(Rec);
+                newVersionPath = null;
+            }
             Database.Store.Save();
         }
 

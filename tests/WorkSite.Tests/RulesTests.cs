@@ -210,6 +210,9 @@ namespace PriraTor.Connectors.WorkSite.Tests
         [Fact]
         public void Upload_adds_versions_and_finds_private_and_public_folders()
         {
+            // A new version whose profile fails leaves no version behind, so the good one is still version 2.
+            Assert.Null(Upload(false, "Parent Document New Version", "1002", "Class", "NOPE"));
+            Assert.Contains(Context.UserErrors, error => error.StartsWith("Upload failed: Unknown class: NOPE"));
             var version = Upload(false, "Parent Document New Version", "1002", "Description", "Letter to Acme, signed");
             Assert.Equal((1002, 2), (version.Number, version.Version));
             Assert.Equal("CORR", version.Class.Name);
