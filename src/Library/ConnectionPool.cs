@@ -185,6 +185,8 @@ namespace PriraTor.Connectors.WorkSite.Library
             }
             catch (Exception e)
             {
+              // A session whose check fails is dropped rather than handed out again.
+              keep_connection = false;
               context.LogException(LogLevel.Error, e, false);
             }
 
@@ -231,6 +233,7 @@ namespace PriraTor.Connectors.WorkSite.Library
           // releasing it.
           foreach (PooledConnection item in _connections)
             try { item.Dispose(); } catch { }
+          _sync.Dispose();
         }
       }
     }

@@ -147,8 +147,10 @@ namespace PriraTor.Connectors.WorkSite.Library
           Close();
           return;
         }
-        // Returning to the pool frees a semaphore slot; a second Dispose would release it again.
-        _pool.Release(this);
+        // Returning to the pool frees a semaphore slot; a handle already returned (no longer in
+        // use) is not released a second time.
+        if (IsInUse)
+          _pool.Release(this);
       }
     }
 

@@ -56,9 +56,13 @@ namespace PriraTor.Connectors.WorkSite.Tests
         {
             var action = (IKfiBrowse)host.CreateAction(action_id);
             var values = existing_value == null ? new List<string>() : new List<string> { existing_value };
+            var field_settings = Configure(host.DefineSettings(action), settings);
+            // Browse-only: the host never asks these fields for values while the user types.
+            action.GetKfiFieldType(Context, host.ConnectionSettings, field_settings, out var field_type);
+            Assert.Equal(KfiFieldTypes.String, field_type);
             using (driver)
             {
-                var result = action.ShowBrowseDialog(Context, host.ConnectionSettings, Configure(host.DefineSettings(action), settings), values, new List<string>());
+                var result = action.ShowBrowseDialog(Context, host.ConnectionSettings, field_settings, values, new List<string>());
                 Assert.True(driver.Done);
                 return (result, values);
             }

@@ -60,6 +60,8 @@ namespace PriraTor.Connectors.WorkSite.Tests
             var session = first.Instance;
             Assert.True(session.IsConnected);
             first.Dispose();
+            // A second Dispose, as a using block after an explicit one, gives back no second slot.
+            first.Dispose();
             Assert.Equal(StatusCodes.Success, connector.CreateConnection(Context, host.ConnectionSettings, out var second, out _));
             Assert.Same(session, second.Instance);
 
@@ -118,16 +120,17 @@ namespace PriraTor.Connectors.WorkSite.Tests
         public void S5_Document_and_folder_search_serves_each_object_type()
         {
             var host = Service();
-            var documents = Search(host, "DocumentAndFolder", "Documents", null, ("CustomProperty2", FilterOperators.Equal, "1001-001"));
+            // The query's type is a filter field offered for the configured SearchType.
+            var documents = Search(host, "DocumentAndFolder", "CustomProperty2", "SearchType=Documents", ("CustomProperty2", FilterOperators.Equal, "1001-001"));
             Assert.Equal(StatusCodes.Success, documents.Status);
             Assert.Equal(new[] { "Letter to Acme", "Merger Agreement" }, documents.Nodes.Select(node => node.Name));
             Assert.Equal("1001", documents.Nodes[1].Properties["DocNumber"]);
 
-            var folders = Search(host, "DocumentAndFolder", "Folders", null, ("Name", FilterOperators.EndsWith, "dence"), ("CustomProperty1", FilterOperators.Equal, "1001"));
+            var folders = Search(host, "DocumentAndFolder", "Name", null, ("Name", FilterOperators.EndsWith, "dence"), ("CustomProperty1", FilterOperators.Equal, "1001"));
             Assert.Equal(new[] { "Correspondence", "Correspondence" }, folders.Nodes.Select(node => node.Name));
             Assert.All(folders.Nodes, node => Assert.True(node.IsContainer));
 
-            var workspaces = Search(host, "DocumentAndFolder", "Workspaces", null, ("Name", FilterOperators.StartsWith, "acme"));
+            var workspaces = Search(host, "DocumentAndFolder", "Name", "SearchType=Workspaces", ("Name", FilterOperators.StartsWith, "acme"));
             Assert.Equal(new[] { "Acme Litigation", "Acme Merger" }, workspaces.Nodes.Select(node => node.Name));
             Assert.Equal("1001-002", workspaces.Nodes[0].Properties["CustomProperty2"]);
         }

@@ -58,7 +58,7 @@ namespace PriraTor.Connectors.WorkSite.Client.Actions
 
         public ActionResult GetKfiFieldType(IContext context, ISettings connection_settings, ISettings kfi_field_settings, out KfiFieldTypes field_type)
         {
-            field_type = KfiFieldTypes.LookupAndAutocomplete;
+            field_type = KfiFieldTypes.String;
             return ActionResult.Success;
         }
 

@@ -121,7 +121,9 @@ namespace PriraTor.Connectors.WorkSite.Service.Actions
                     if (!connection.Instance.GetDatabaseByName(connection.Parameters.Database, out IManDatabase database, out message))
                         return new SearchNodesResult(StatusCodes.InvalidValue, message);
 
-                    string search_type = search_query.TypeId;
+                    // The configured SearchType picks the object type; the query's type is one of
+                    // the filter fields offered by GetSearchTypesAsync.
+                    string search_type = search_settings[SEARCH_TYPE].ValueAsString(FOLDERS_SEARCH_TYPE);
 
                     // A missing setting falls back to 200, the same default offered in
                     // SettingDefinitions.
@@ -346,10 +348,8 @@ namespace PriraTor.Connectors.WorkSite.Service.Actions
                         return new SearchNodesResult(StatusCodes.Success, properties, nodes);
                     }
 
-                    // Reached when the query's type ID names none of the three types. The check
-                    // compares the query's type, not the SearchType setting, so a query can ask
-                    // for a type other than the one configured.
-                    return new SearchNodesResult(StatusCodes.InvalidValue, $"Invalid search type '{search_query.TypeId}'");
+                    // Reached when the SearchType setting names none of the three types.
+                    return new SearchNodesResult(StatusCodes.InvalidValue, $"Invalid search type '{search_type}'");
                 }
             }
             catch (Exception ex)

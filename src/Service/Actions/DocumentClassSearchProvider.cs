@@ -91,16 +91,15 @@ namespace PriraTor.Connectors.WorkSite.Service.Actions
                     var parent_document_class_name = search_settings[PARENT_DOCUMENT_CLASS_NAME].Value;
 
                     // Only the first filter is used and any others are ignored. With no filters
-                    // this is null, and reading its Value throws, which ends up in the catch and
-                    // is returned as an error.
+                    // this is null, and the search lists every class under the parent.
                     var search_filter = search_query.Filters.FirstOrDefault();
 
-                    var search_value = search_filter.Value;
+                    var search_value = search_filter?.Value;
 
                     // Any operator other than BeginWith keeps an exact match.
                     var exact_match = true;
 
-                    switch (search_filter.Operator)
+                    switch (search_filter?.Operator)
                     {
                         case FilterOperators.BeginWith:
                             exact_match = false;

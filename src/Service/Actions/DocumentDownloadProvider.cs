@@ -71,8 +71,17 @@ namespace PriraTor.Connectors.WorkSite.Service.Actions
                         {
                             context.LogDebugMessage(Sdk.Core.LogLevel.Trace, "Checking-out document to file");
                             // Checks out to a new temporary file. The file is never checked back
-                            // in.
-                            document.CheckOut(Path.GetTempFileName(), IManage.imCheckOutOptions.IM_HARDCOPY_BOTH, DateTime.Now, "Checked-out by PriraTor Integration Services for download");
+                            // in, and is deleted if the checkout fails.
+                            var checkoutPath = Path.GetTempFileName();
+                            try
+                            {
+                                document.CheckOut(checkoutPath, IManage.imCheckOutOptions.IM_HARDCOPY_BOTH, DateTime.Now, "Checked-out by PriraTor Integration Services for download");
+                            }
+                            catch
+                            {
+                                File.Delete(checkoutPath);
+                                throw;
+                            }
                             context.LogDebugMessage(Sdk.Core.LogLevel.Trace, $"Document checked-out to '{document.CheckoutPath}'");
                             cleanUpDocument = true;
                             //set deleteonclose as we don't check-in the document once it's read. The temp file would remain on the server.
