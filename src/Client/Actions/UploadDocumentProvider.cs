@@ -76,7 +76,7 @@ namespace PriraTor.Connectors.WorkSite.Client.Actions
     const string FIELD_NAME_PARENT_DOCUMENT_NEW_VERSION = "Parent Document New Version";
     const string FIELD_NAME_PARENT_DOCUMENT_REPLACE_VERSION = "Parent Document Replace Version";
     const string FIELD_NAME_SECURITY_DEFAULT_VISIBILITY = "Security Default Visibility";
-    const string FIELD_NAME_SECUIRTY_INCLUDE_EXTERNAL_MEMBERS = "Security Include External Users/Groups";    
+    const string FIELD_NAME_SECURITY_INCLUDE_EXTERNAL_MEMBERS = "Security Include External Users/Groups";    
     const string FIELD_NAME_SECURITY_INHERITED = "Security Inherited";
     const string FIELD_NAME_SECURITY_USER_ACL = "Security User ACL";
     const string FIELD_NAME_SECURITY_GROUP_ACL = "Security Group ACL";
@@ -127,7 +127,7 @@ namespace PriraTor.Connectors.WorkSite.Client.Actions
       upload_field_set.AddField(FIELD_NAME_PRIVATE_SEARCH_FOLDER, "", false, STRING_FIELD_TYPES, FIELD_TYPE_STRING);
       upload_field_set.AddField(FIELD_NAME_PUBLIC_SEARCH_FOLDER, "", false, STRING_FIELD_TYPES, FIELD_TYPE_STRING);
       upload_field_set.AddField(FIELD_NAME_SECURITY_DEFAULT_VISIBILITY, "", false, STRING_FIELD_TYPES, FIELD_TYPE_STRING);
-      upload_field_set.AddField(FIELD_NAME_SECUIRTY_INCLUDE_EXTERNAL_MEMBERS, "", false, STRING_FIELD_TYPES, FIELD_TYPE_STRING);
+      upload_field_set.AddField(FIELD_NAME_SECURITY_INCLUDE_EXTERNAL_MEMBERS, "", false, STRING_FIELD_TYPES, FIELD_TYPE_STRING);
       upload_field_set.AddField(FIELD_NAME_SECURITY_INHERITED, "", false, STRING_FIELD_TYPES, FIELD_TYPE_STRING);
       upload_field_set.AddField(FIELD_NAME_SECURITY_USER_ACL, "", false, STRING_FIELD_TYPES, FIELD_TYPE_STRING);
       upload_field_set.AddField(FIELD_NAME_SECURITY_GROUP_ACL, "", false, STRING_FIELD_TYPES, FIELD_TYPE_STRING);
@@ -326,9 +326,7 @@ namespace PriraTor.Connectors.WorkSite.Client.Actions
           return ActionResult.Failure;
         }
 
-        var tf_view = upload_field_set.Fields;
-
-        var upload_settings_obj = GetUploadProperties(context, upload_settings, tf_view);
+        var upload_settings_obj = GetUploadProperties(context, upload_settings, upload_field_set.Fields);
 
         // An explicit Database field wins. Only an empty or whitespace value falls back to the
         // database from the connection settings.
@@ -479,7 +477,7 @@ namespace PriraTor.Connectors.WorkSite.Client.Actions
               upload_settings_obj.SecuritySettings.DefaultVisibility = field_value;
               break;
 
-            case FIELD_NAME_SECUIRTY_INCLUDE_EXTERNAL_MEMBERS:
+            case FIELD_NAME_SECURITY_INCLUDE_EXTERNAL_MEMBERS:
               upload_settings_obj.SecuritySettings.IncludeExternalMembers = StringConverter.ConvertToBoolean(field_value);
               break;
 
@@ -521,9 +519,9 @@ namespace PriraTor.Connectors.WorkSite.Client.Actions
 
             case FIELD_NAME_COPY_PROFILE_FROM_DOCUMENT:
               // Throwing aborts the whole upload through the caller's catch, instead of uploading
-              // without the copied profile. Only the document number is kept; the parsed database
-              // number is discarded.
-              if (!WorkSiteClient.TryParseDocumentId(context, field_value, out int cpp_document_number, out int cpp_database_number))
+              // without the copied profile. Only the document number is kept; the parsed version is
+              // discarded.
+              if (!WorkSiteClient.TryParseDocumentId(context, field_value, out int cpp_document_number, out int cpp_document_version))
               {
                   throw new Exception($"Unable to extract document number from field 'Copy Profile From Document', Value = '{field_value}'");
               }
@@ -534,7 +532,7 @@ namespace PriraTor.Connectors.WorkSite.Client.Actions
             case FIELD_NAME_COPY_SECURITY_FROM_DOCUMENT:
               // This follows the same rule as Copy Profile. An unparsable reference stops the
               // upload with a message naming the field and its value.
-              if (!WorkSiteClient.TryParseDocumentId(context, field_value, out int csp_document_number, out int csp_database_number))
+              if (!WorkSiteClient.TryParseDocumentId(context, field_value, out int csp_document_number, out int csp_document_version))
               {
                   throw new Exception($"Unable to extract document number from field 'Copy Security From Document', Value = '{field_value}'");
               }

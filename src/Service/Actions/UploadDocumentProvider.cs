@@ -56,7 +56,7 @@ namespace PriraTor.Connectors.WorkSite.Service.Actions
         private const string FIELD_NAME_PARENT_DOCUMENT_NEW_VERSION = "Parent Document New Version";
         private const string FIELD_NAME_PARENT_DOCUMENT_REPLACE_VERSION = "Parent Document Replace Version";
         private const string FIELD_NAME_SECURITY_DEFAULT_VISIBILITY = "Security Default Visibility";
-        private const string FIELD_NAME_SECUIRTY_INCLUDE_EXTERNAL_MEMBERS = "Security Include External Users/Groups";
+        private const string FIELD_NAME_SECURITY_INCLUDE_EXTERNAL_MEMBERS = "Security Include External Users/Groups";
         private const string FIELD_NAME_SECURITY_INHERITED = "Security Inherited";
         private const string FIELD_NAME_SECURITY_USER_ACL = "Security User ACL";
         private const string FIELD_NAME_SECURITY_GROUP_ACL = "Security Group ACL";
@@ -246,7 +246,7 @@ namespace PriraTor.Connectors.WorkSite.Service.Actions
                 FIELD_TYPE_STRING);
 
             upload_field_set.AddField(
-                FIELD_NAME_SECUIRTY_INCLUDE_EXTERNAL_MEMBERS,
+                FIELD_NAME_SECURITY_INCLUDE_EXTERNAL_MEMBERS,
                 "",
                 false, 
                 STRING_FIELD_TYPES, 
@@ -387,10 +387,8 @@ namespace PriraTor.Connectors.WorkSite.Service.Actions
 
                     try
                     {
-                        var fields = upload_field_set.Fields;
-
                         // Get the upload settings
-                        UploadDocumentSettings upload_properties = GetUploadProperties(context, upload_settings, fields);
+                        UploadDocumentSettings upload_properties = GetUploadProperties(context, upload_settings, upload_field_set.Fields);
 
                         // Fill in the optional database
                         if (string.IsNullOrWhiteSpace(upload_properties.Database))
@@ -537,7 +535,7 @@ namespace PriraTor.Connectors.WorkSite.Service.Actions
                         case FIELD_NAME_SECURITY_DEFAULT_VISIBILITY:
                             upload_properties.SecuritySettings.DefaultVisibility = value;
                             break;
-                        case FIELD_NAME_SECUIRTY_INCLUDE_EXTERNAL_MEMBERS:
+                        case FIELD_NAME_SECURITY_INCLUDE_EXTERNAL_MEMBERS:
                             upload_properties.SecuritySettings.IncludeExternalMembers = StringConverter.ConvertToBoolean(value);
                             break;
                         case FIELD_NAME_SECURITY_INHERITED:
