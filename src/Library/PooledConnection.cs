@@ -43,15 +43,15 @@ namespace PriraTor.Connectors.WorkSite.Library
       if (parameters == null) throw new ArgumentNullException("parameters");
       
       // On a failed connect the client is disposed here, so no half-open session is left behind.
-      WorkSiteClient task = new WorkSiteClient(context, true /*batchmode*/);
+      WorkSiteClient client = new WorkSiteClient(context, true /*batchmode*/);
       string returned_error;
-      if (task.Connect(parameters, out returned_error))
+      if (client.Connect(parameters, out returned_error))
       {
-        return new PooledConnection(context, pool, task, parameters);
+        return new PooledConnection(context, pool, client, parameters);
       }
       else
       {
-        task.Dispose();
+        client.Dispose();
         throw new Exception(returned_error);
       }
     }
@@ -104,7 +104,7 @@ namespace PriraTor.Connectors.WorkSite.Library
     #endregion
 
 
-    #region propertise
+    #region properties
 
     /// <summary>
     /// Creation time

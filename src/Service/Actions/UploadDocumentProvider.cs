@@ -122,7 +122,7 @@ namespace PriraTor.Connectors.WorkSite.Service.Actions
         }
 
         /// <summary>
-        /// GetNamedFields Async.
+        /// Get builtin upload fields Async.
         /// </summary>
         public async Task<ActionResult> GetBuiltinUploadFieldsAsync(IContext context, 
             ISettings connection_settings, 
@@ -345,7 +345,7 @@ namespace PriraTor.Connectors.WorkSite.Service.Actions
         }
 
         /// <summary>
-        /// GetNamedFields Async. For details about custom fields, see the documentation for ICustomFields.
+        /// Get custom upload fields Async. For details about custom fields, see the documentation for ICustomFields.
         /// </summary>
         public async Task<ActionResult> GetCustomUploadFieldsAsync(IContext context, 
             ISettings connection_settings, 
@@ -424,10 +424,10 @@ namespace PriraTor.Connectors.WorkSite.Service.Actions
                     }
 
                 }
-                catch (Exception Ex)
+                catch (Exception ex)
                 {
-                    context.LogException(LogLevel.Error, Ex);
-                    return new ActionResult(StatusCodes.Failed, "UploadDocumentAsync Ex: " + Ex.Message);
+                    context.LogException(LogLevel.Error, ex);
+                    return new ActionResult(StatusCodes.Failed, "UploadDocumentAsync Ex: " + ex.Message);
                 }
         }
 
