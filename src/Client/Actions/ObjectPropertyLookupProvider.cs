@@ -559,10 +559,10 @@ namespace PriraTor.Connectors.WorkSite.Client.Actions
                     // The key must be an integer attribute number, as in "CustomProperty[3]". A
                     // missing key, or one that is not a number, makes int.Parse throw. A null
                     // attribute value is returned as an empty string.
-                    var attribute_id = PriraTor.Connectors.WorkSite.Library.WorkSiteClient.CustomAttributeNumberToId(int.Parse(property_selector.Key));
+                    var attribute_id = WorkSiteClient.CustomAttributeNumberToId(int.Parse(property_selector.Key));
                     return Convert.ToString(document.GetAttributeValueByID(attribute_id) ?? "");
                 case "custompropertydescription":
-                    var description_id = PriraTor.Connectors.WorkSite.Library.WorkSiteClient.CustomAttributeDescriptionNumberToId(
+                    var description_id = WorkSiteClient.CustomAttributeDescriptionNumberToId(
                         int.Parse(property_selector.Key));
                     return Convert.ToString(document.GetAttributeValueByID(description_id) ?? "");
                 case "additionalproperty":
@@ -594,17 +594,17 @@ namespace PriraTor.Connectors.WorkSite.Client.Actions
                     // Folder class and subclass are read through the profile attribute helper
                     // rather than from a property on the folder.
                     return
-                        PriraTor.Connectors.WorkSite.Library.WorkSiteClient.GetFolderProfileAttributeValue(context, folder, IManage.imProfileAttributeID.imProfileClass);
+                        WorkSiteClient.GetFolderProfileAttributeValue(context, folder, IManage.imProfileAttributeID.imProfileClass);
                 case "subclass":
                     return
-                        PriraTor.Connectors.WorkSite.Library.WorkSiteClient.GetFolderProfileAttributeValue(context, folder, IManage.imProfileAttributeID.imProfileSubClass);
+                        WorkSiteClient.GetFolderProfileAttributeValue(context, folder, IManage.imProfileAttributeID.imProfileSubClass);
                 case "description":
                     return folder.Description;
                 case "objectid":
                     return folder.FolderID.ToString();
                 case "customproperty":
-                    var attribute_id = PriraTor.Connectors.WorkSite.Library.WorkSiteClient.CustomAttributeNumberToId(int.Parse(property_selector.Key));
-                    return PriraTor.Connectors.WorkSite.Library.WorkSiteClient.GetFolderProfileAttributeValue(context, folder, attribute_id);
+                    var attribute_id = WorkSiteClient.CustomAttributeNumberToId(int.Parse(property_selector.Key));
+                    return WorkSiteClient.GetFolderProfileAttributeValue(context, folder, attribute_id);
                 case "additionalproperty":
                     return folder.AdditionalProperties.ItemByName(property_selector.Key)?.Value;
                 case "workspace":
@@ -640,7 +640,7 @@ namespace PriraTor.Connectors.WorkSite.Client.Actions
                         Convert.ToString(workspace.Profile.GetAttributeValueByID(IManage.imProfileAttributeID
                                              .imProfileSubClass) ?? "");
                 case "customproperty":
-                    var attribute_id = PriraTor.Connectors.WorkSite.Library.WorkSiteClient.CustomAttributeNumberToId(int.Parse(property_selector.Key));
+                    var attribute_id = WorkSiteClient.CustomAttributeNumberToId(int.Parse(property_selector.Key));
                     return Convert.ToString(workspace.Profile.GetAttributeValueByID(attribute_id) ?? "");
                 case "additionalproperty":
                     return workspace.AdditionalProperties.ItemByName(property_selector.Key)?.Value;

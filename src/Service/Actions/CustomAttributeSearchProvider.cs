@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 namespace PriraTor.Connectors.WorkSite.Service.Actions
 {
     [ActionDescriptor("CustomAttribute", "Search for Custom Attributes", Description="Search for custom attributes.")]
-    class CustomAttributeSearchProvider : Sdk.Service.Actions.ISearch
+    class CustomAttributeSearchProvider : ISearch
     {
         private const string CUSTOM_ATTRIBUTE_NUMBER = "CustomAttributeNumber";
         private const string PARENT_CUSTOM_ATTRIBUTE_NAME = "ParentCustomAttributeName";
@@ -31,9 +31,9 @@ namespace PriraTor.Connectors.WorkSite.Service.Actions
 		/// </summary>
 		public bool SettingDefinitions(IContext context, ISettings search_settings)
         {
-            search_settings.AddTextSetting(CUSTOM_ATTRIBUTE_NUMBER, "Custom attribute number", "Specify the custom attribute, between 1 and 30, to lookup", Sdk.Service.TextBoxValidations.Integer, "1");
-            search_settings.AddTextSetting(PARENT_CUSTOM_ATTRIBUTE_NAME, "Restrict view using parent attribute name", "Filter customer attributes by parent value, or leave blank", Sdk.Service.TextBoxValidations.String, "");
-            search_settings.AddTextSetting(MAX_RESULTS, "Max Results", "Specify the maximum number of results that search can return", Sdk.Service.TextBoxValidations.Integer, "200");
+            search_settings.AddTextSetting(CUSTOM_ATTRIBUTE_NUMBER, "Custom attribute number", "Specify the custom attribute, between 1 and 30, to lookup", TextBoxValidations.Integer, "1");
+            search_settings.AddTextSetting(PARENT_CUSTOM_ATTRIBUTE_NAME, "Restrict view using parent attribute name", "Filter customer attributes by parent value, or leave blank", TextBoxValidations.String, "");
+            search_settings.AddTextSetting(MAX_RESULTS, "Max Results", "Specify the maximum number of results that search can return", TextBoxValidations.Integer, "200");
             return true;
         }
 
@@ -41,15 +41,15 @@ namespace PriraTor.Connectors.WorkSite.Service.Actions
         {
             try
             {
-                var forms_type = new Sdk.Service.Actions.Search.SearchType("CustomAttribute", "Custom Attribute", null);
-                forms_type.Fields.Add(new Sdk.Service.Actions.Search.SearchField("Name", "Name", new[] { Sdk.Service.Actions.Search.FilterOperators.Equal, Sdk.Service.Actions.Search.FilterOperators.Contains }));
-                var result = new Sdk.Service.Actions.Search.GetSearchTypesResult(StatusCodes.OK, new[] { forms_type });
+                var search_type = new SearchType("CustomAttribute", "Custom Attribute", null);
+                search_type.Fields.Add(new SearchField("Name", "Name", new[] { FilterOperators.Equal, FilterOperators.Contains }));
+                var result = new GetSearchTypesResult(StatusCodes.OK, new[] { search_type });
                 return Task.FromResult(result);
             }
             catch (Exception ex)
             {
                 context.LogException(Sdk.Core.LogLevel.Error, ex);
-                var result = new Sdk.Service.Actions.Search.GetSearchTypesResult(StatusCodes.ERROR, ex.Message);
+                var result = new GetSearchTypesResult(StatusCodes.ERROR, ex.Message);
                 return Task.FromResult(result);
             }
         }
@@ -98,9 +98,9 @@ namespace PriraTor.Connectors.WorkSite.Service.Actions
                     // exact match.
                     switch (filter.Operator)
                     {
-                        case Sdk.Service.Actions.Search.FilterOperators.Contains:
+                        case FilterOperators.Contains:
                             exactMatch = false; break;
-                        case Sdk.Service.Actions.Search.FilterOperators.Equal:
+                        case FilterOperators.Equal:
                             exactMatch = true; break;
                         default: exactMatch = true; break;
                     }
@@ -115,7 +115,7 @@ namespace PriraTor.Connectors.WorkSite.Service.Actions
 
                     // Null entries are dropped before sorting. The node id is the attribute name
                     // and the displayed name is its description.
-                    var nodes = attributes.NonNull().OrderBy(attribute => attribute.Description).Select(attribute => new Sdk.Service.Actions.Search.SearchNode
+                    var nodes = attributes.NonNull().OrderBy(attribute => attribute.Description).Select(attribute => new SearchNode
                     {
                         Id = attribute.Name,
                         IsContainer = false,

@@ -106,7 +106,7 @@ namespace PriraTor.Connectors.WorkSite.Service.Actions
             {
                 // The connection is created outside the using block, so it is disposed only when
                 // creation succeeds.
-                var status_code = _connector.CreateConnection(context, connection_settings, out WorkSite.Library.IPooledConnection connection, out var message);
+                var status_code = _connector.CreateConnection(context, connection_settings, out IPooledConnection connection, out var message);
                 if (status_code != StatusCodes.Success)
                 {
                     return new SearchNodesResult(status_code, message);
@@ -127,9 +127,9 @@ namespace PriraTor.Connectors.WorkSite.Service.Actions
                     var name = search_query.Filters.FirstOrDefault()?.Value;
                     // Any value other than the two restricted options, including an empty one,
                     // searches all users.
-                    var user_type = search_settings[USER_TYPES].Value == INTERNAL_ONLY ? WorkSite.Library.UserTypes.Internal
-                        : search_settings[USER_TYPES].Value == EXTERNAL_ONLY ? WorkSite.Library.UserTypes.External
-                        : WorkSite.Library.UserTypes.All;
+                    var user_type = search_settings[USER_TYPES].Value == INTERNAL_ONLY ? UserTypes.Internal
+                        : search_settings[USER_TYPES].Value == EXTERNAL_ONLY ? UserTypes.External
+                        : UserTypes.All;
 
                     // Search users
                     if (!connection.Instance.SearchUsers(database, name, user_type, max_results, out var users, out message))
