@@ -597,7 +597,7 @@ namespace PriraTor.Connectors.WorkSite.Service.Actions
                             // accepts up to 99 and also "Custom0", although only Custom1 to
                             // Custom30 are offered; numbers outside that range are passed through
                             // unchecked.
-                            if (Regex.IsMatch(upload_field.Name, @"^Custom[0-9]{1,2}$", RegexOptions.IgnoreCase))
+                            if (Regex.IsMatch(upload_field.Name, @"^" + CUSTOM_FIELD_PREFIX + "[0-9]{1,2}$", RegexOptions.IgnoreCase))
                             {
                                 // Custom Attribut
                                 CustomAttributeValue attr = new CustomAttributeValue();

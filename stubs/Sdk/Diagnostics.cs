@@ -1,15 +1,6 @@
 // Stand-in for the host platform's connector SDK (PriraTor.Connectors.Sdk), written for this project
 // because the real SDK is not available. Only the parts the WorkSite connector uses are present.
 
-namespace PriraTor.Connectors.Sdk
-{
-    /// <summary>Gives the root namespace a type, as connector files import it.</summary>
-    internal static class SdkInfo
-    {
-        public const string Version = "1.0-standin";
-    }
-}
-
 namespace PriraTor.Connectors.Sdk.Common.Diagnostics
 {
     /// <summary>Gives this namespace a type, as connector files import it.</summary>
