@@ -16,7 +16,7 @@ using static PriraTor.Connectors.WorkSite.Tests.DialogDriver;
 namespace PriraTor.Connectors.WorkSite.Tests
 {
     /// <summary>
-    /// The client jobs C1 to C9, each run through its action as the host registers it, with the
+    /// The client jobs, each run through its action as the host registers it, with the
     /// dialogs driven as a user would.
     /// </summary>
     public class ClientJobTests : HostTest
@@ -69,7 +69,7 @@ namespace PriraTor.Connectors.WorkSite.Tests
         }
 
         [Fact]
-        public void C1_Connect_reuses_the_session_while_the_settings_match_and_unload_closes_it()
+        public void Connect_reuses_the_session_while_the_settings_match_and_unload_closes_it()
         {
             var host = Client();
             var connector = (Client.Connector)host.Connector;
@@ -93,7 +93,7 @@ namespace PriraTor.Connectors.WorkSite.Tests
         }
 
         [Fact]
-        public void C2_Import_copies_the_picked_document_into_the_target_folder()
+        public void Import_copies_the_picked_document_into_the_target_folder()
         {
             var host = Client();
             var action = (IJobImportDocument)host.CreateAction("ImportDocument");
@@ -118,7 +118,7 @@ namespace PriraTor.Connectors.WorkSite.Tests
         }
 
         [Fact]
-        public void C3_Output_saves_a_new_document_then_a_new_version_then_replaces_it()
+        public void Output_saves_a_new_document_then_a_new_version_then_replaces_it()
         {
             var host = Client();
             var action = (IJobOutputDocument)host.CreateAction("OutputDocument");
@@ -164,7 +164,7 @@ namespace PriraTor.Connectors.WorkSite.Tests
         }
 
         [Fact]
-        public void C3_Output_refuses_an_unknown_previous_document()
+        public void Output_refuses_an_unknown_previous_document()
         {
             var host = Client();
             var action = (IJobOutputDocument)host.CreateAction("OutputDocument");
@@ -175,7 +175,7 @@ namespace PriraTor.Connectors.WorkSite.Tests
         }
 
         [Fact]
-        public void C4_Custom_attribute_field_lists_values_under_the_parent_placeholder()
+        public void Custom_attribute_field_lists_values_under_the_parent_placeholder()
         {
             Context.Placeholders["Client"] = "1002";
             var host = Client();
@@ -193,7 +193,7 @@ namespace PriraTor.Connectors.WorkSite.Tests
         }
 
         [Fact]
-        public void C5_Document_and_folder_field_appends_or_overwrites_and_browses_its_start_folder()
+        public void Document_and_folder_field_appends_or_overwrites_and_browses_its_start_folder()
         {
             var host = Client();
             var pick_folder = PickInTree(tag => tag is IManFolder folder && folder.FolderID == 102);
@@ -219,7 +219,7 @@ namespace PriraTor.Connectors.WorkSite.Tests
         }
 
         [Fact]
-        public void C6_Document_class_field_auto_searches_classes_or_subclasses()
+        public void Document_class_field_auto_searches_classes_or_subclasses()
         {
             var host = Client();
             var classes = Browse(host, "DocumentClassSearch", new DialogDriver().On("PriraTor - WorkSite Class Lookup", Pick("PLEAD")),
@@ -235,7 +235,7 @@ namespace PriraTor.Connectors.WorkSite.Tests
         }
 
         [Fact]
-        public void C7_Object_property_lookup_fills_the_return_format()
+        public void Object_property_lookup_fills_the_return_format()
         {
             var host = Client();
             var document = Browse(host, "ObjectPropertyLookup", new DialogDriver(), null, "RootFolder", "100",
@@ -259,7 +259,7 @@ namespace PriraTor.Connectors.WorkSite.Tests
         }
 
         [Fact]
-        public void C8_User_field_lists_the_users_of_each_type()
+        public void User_field_lists_the_users_of_each_type()
         {
             var host = Client();
             foreach (var (type, expected) in new[] { ("All", 4), ("Internal", 3), ("External", 1) })
@@ -275,7 +275,7 @@ namespace PriraTor.Connectors.WorkSite.Tests
         }
 
         [Fact]
-        public void C9_Upload_browses_its_fields_and_files_the_document()
+        public void Upload_browses_its_fields_and_files_the_document()
         {
             var host = Client();
             var action = (IUploadDocument)host.CreateAction("UploadDocument");

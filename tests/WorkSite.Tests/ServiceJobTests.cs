@@ -16,7 +16,7 @@ using Xunit;
 namespace PriraTor.Connectors.WorkSite.Tests
 {
     /// <summary>
-    /// The service jobs S1 to S9, each run through its action as the host creates it.
+    /// The service jobs, each run through its action as the host creates it.
     /// </summary>
     public class ServiceJobTests : HostTest
     {
@@ -51,7 +51,7 @@ namespace PriraTor.Connectors.WorkSite.Tests
         }
 
         [Fact]
-        public void S1_Pool_reuses_a_returned_session_and_refuses_a_bad_login()
+        public void Pool_reuses_a_returned_session_and_refuses_a_bad_login()
         {
             var host = Service();
             var connector = (Service.Connector)host.Connector;
@@ -81,7 +81,7 @@ namespace PriraTor.Connectors.WorkSite.Tests
         }
 
         [Fact]
-        public void S2_User_search_filters_by_type_and_sorts_by_full_name()
+        public void User_search_filters_by_type_and_sorts_by_full_name()
         {
             var host = Service();
             var all = Search(host, "User", "User", null, ("Name", FilterOperators.Contains, "a"));
@@ -95,7 +95,7 @@ namespace PriraTor.Connectors.WorkSite.Tests
         }
 
         [Fact]
-        public void S3_Custom_attribute_lookup_lists_the_values_under_a_parent()
+        public void Custom_attribute_lookup_lists_the_values_under_a_parent()
         {
             var result = Lookup(Service(), "CustomAttribute", "CustomAttributeNumber=2;ParentCustomAttributeName=1001");
             Assert.Equal(StatusCodes.Ok, result.Status);
@@ -103,7 +103,7 @@ namespace PriraTor.Connectors.WorkSite.Tests
         }
 
         [Fact]
-        public void S4_Custom_attribute_search_matches_equal_or_contains()
+        public void Custom_attribute_search_matches_equal_or_contains()
         {
             var host = Service();
             var contains = Search(host, "CustomAttribute", "CustomAttribute", "CustomAttributeNumber=2", ("Name", FilterOperators.Contains, "acme"));
@@ -117,7 +117,7 @@ namespace PriraTor.Connectors.WorkSite.Tests
         }
 
         [Fact]
-        public void S5_Document_and_folder_search_serves_each_object_type()
+        public void Document_and_folder_search_serves_each_object_type()
         {
             var host = Service();
             // The query's type is a filter field offered for the configured SearchType.
@@ -136,7 +136,7 @@ namespace PriraTor.Connectors.WorkSite.Tests
         }
 
         [Fact]
-        public void S6_Document_class_lookup_lists_classes_or_subclasses()
+        public void Document_class_lookup_lists_classes_or_subclasses()
         {
             var host = Service();
             var classes = Lookup(host, "DocumentClass", null);
@@ -147,7 +147,7 @@ namespace PriraTor.Connectors.WorkSite.Tests
         }
 
         [Fact]
-        public void S7_Document_class_search_matches_equal_or_begins_with()
+        public void Document_class_search_matches_equal_or_begins_with()
         {
             var host = Service();
             var begins = Search(host, "DocumentClass", "DocumentClass", "ParentDocumentClassName=CORR", ("Name", FilterOperators.BeginWith, "e"));
@@ -159,7 +159,7 @@ namespace PriraTor.Connectors.WorkSite.Tests
         }
 
         [Fact]
-        public void S8_Download_streams_the_latest_version_named_by_number_and_version()
+        public void Download_streams_the_latest_version_named_by_number_and_version()
         {
             var host = Service();
             var action = host.CreateAction<IDownload>("Document");
@@ -177,7 +177,7 @@ namespace PriraTor.Connectors.WorkSite.Tests
         }
 
         [Fact]
-        public void S9_Upload_files_a_new_document_with_its_profile()
+        public void Upload_files_a_new_document_with_its_profile()
         {
             var host = Service();
             var action = host.CreateAction<IUpload>("UploadDocument");
